@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using SmartCashBackEvo.Data;
 using SmartCashBackEvo.Models;
+using SmartCashBackCommon.Models;
 using System.Linq;
 using System.IO;
 
