@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Identity;
+using SmartCashBack.Server.DataAccess;
 using SmartCashBackEvo.Data;
 using SmartCashBackEvo.Extensions;
 using SmartCashBackEvo.Models;
@@ -22,6 +23,7 @@ using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreated();
 }
+new DatabaseRepository(connectionString).CreateSchema();
 
 app.UseStaticFiles();
 app.UseAuthentication();

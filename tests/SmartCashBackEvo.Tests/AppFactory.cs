@@ -1,5 +1,10 @@
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using SmartCashBack.Common.Abstractions;
+using SmartCashBackEvo.Models;
 
 namespace SmartCashBackEvo.Tests;
 
@@ -8,6 +13,8 @@ namespace SmartCashBackEvo.Tests;
 /// </summary>
 public class AppFactory : WebApplicationFactory<Program>
 {
+    public const string Password = "Passw0rd!";
+
     public string DatabasePath { get; } = Path.Combine(Path.GetTempPath(), $"scb-test-{Guid.NewGuid():N}.db");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -22,4 +29,30 @@ public class AppFactory : WebApplicationFactory<Program>
     }
 
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    public IDatabaseRepository Repository => Services.CreateScope().ServiceProvider.GetRequiredService<IDatabaseRepository>();
+
+    /// <summary>
+    /// A client signed in through api/Account/Login as a user holding the role.
+    /// </summary>
+    public async Task<HttpClient> SignedIn(string role)
+    {
+        var email = $"{role.ToLowerInvariant()}@example.com";
+        using (var scope = Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<IdentityRole>>();
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            if (!await roles.RoleExistsAsync(role))
+                await roles.CreateAsync(new IdentityRole(role));
+            if (await users.FindByEmailAsync(email) == null)
+            {
+                var user = new ApplicationUser { UserName = email, Email = email, EmailConfirmed = true };
+                await users.CreateAsync(user, Password);
+                await users.AddToRoleAsync(user, role);
+            }
+        }
+        var client = Client();
+        (await client.PostAsJsonAsync("api/Account/Login", new { email, password = Password })).EnsureSuccessStatusCode();
+        return client;
+    }
 }

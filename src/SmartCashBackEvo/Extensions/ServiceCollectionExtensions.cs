@@ -1,5 +1,8 @@
 using Microsoft.EntityFrameworkCore;
+using SmartCashBack.Common.Abstractions;
+using SmartCashBack.Server.DataAccess;
 using SmartCashBackEvo.Data;
+using SmartCashBackEvo.Services;
 
 namespace SmartCashBackEvo.Extensions;
 
@@ -11,6 +14,8 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddSmartCashBackServices(this IServiceCollection services, string connectionString)
     {
         services.AddDbContext<ApplicationDbContext>(options => options.UseSqlite(connectionString));
+        services.AddScoped<IDatabaseRepository>(_ => new DatabaseRepository(connectionString));
+        services.AddScoped<IEmailService, EmailService>();
         return services;
     }
 }
