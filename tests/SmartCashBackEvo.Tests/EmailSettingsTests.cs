@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using netDumbster.smtp;
 using SmartCashBack.Common.Models;
 
 namespace SmartCashBackEvo.Tests;
@@ -26,5 +27,37 @@ public class EmailSettingsTests : IClassFixture<AppFactory>
         (await client.PostAsJsonAsync("api/EmailSettings", settings)).EnsureSuccessStatusCode();
         var stored = _app.Repository.GetEmailSettings()!;
         Assert.Equal((2526, "secret"), (stored.SmtpPort, stored.SmtpPassword));
+    }
+}
+
+public class EmailSendingTests : IClassFixture<AppFactory>
+{
+    private readonly AppFactory _app;
+
+    public EmailSendingTests(AppFactory app) => _app = app;
+
+    [Fact]
+    public async Task Test_message_reaches_the_configured_smtp_server()
+    {
+        var client = await _app.SignedIn("Admin");
+        var send = () => client.PostAsJsonAsync("api/EmailSettings/test", new { email = "admin@example.com" });
+        Assert.Equal(HttpStatusCode.BadRequest, (await send()).StatusCode);
+
+        using var server = SimpleSmtpServer.Start();
+        var settings = new EmailSettings { SmtpServer = "127.0.0.1", SmtpPort = server.Configuration.Port, FromEmail = "noreply@example.com" };
+        (await client.PostAsJsonAsync("api/EmailSettings", settings)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await client.PostAsJsonAsync("api/EmailSettings/test", new { email = "" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await send()).StatusCode);
+
+        var mail = Assert.Single(server.ReceivedEmail);
+        Assert.Equal("admin@example.com", Assert.Single(mail.ToAddresses).Address);
+        Assert.Equal("Тестовое письмо", mail.Subject);
+        Assert.Contains("Content-Type: text/html", mail.Data);
+        Assert.Contains("<h2>Поздравляем!</h2>", mail.MessageParts[0].BodyData);
+
+        server.Stop();
+        (await client.PostAsJsonAsync("api/EmailSettings", settings)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.InternalServerError, (await send()).StatusCode);
     }
 }
