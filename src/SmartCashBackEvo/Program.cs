@@ -3,6 +3,7 @@ using SmartCashBack.Server.DataAccess;
 using SmartCashBackEvo.Data;
 using SmartCashBackEvo.Extensions;
 using SmartCashBackEvo.Models;
+using SmartCashBackEvo.Scripts;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -25,6 +26,13 @@ using (var scope = app.Services.CreateScope())
 }
 new DatabaseRepository(connectionString).CreateSchema();
 
+// Command-line verbs run on the app's services and exit without serving.
+if (args is ["create-user", var email, var password, var role])
+{
+    using var scope = app.Services.CreateScope();
+    return await CreateUser.Run(scope.ServiceProvider, email, password, role);
+}
+
 app.UseStaticFiles();
 app.UseAuthentication();
 app.UseAuthorization();
@@ -32,5 +40,6 @@ app.MapControllers();
 app.MapRazorPages();
 
 app.Run();
+return 0;
 
 public partial class Program { }

@@ -1,10 +1,9 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using SmartCashBack.Common.Abstractions;
-using SmartCashBackEvo.Models;
+using SmartCashBackEvo.Scripts;
 
 namespace SmartCashBackEvo.Tests;
 
@@ -33,24 +32,13 @@ public class AppFactory : WebApplicationFactory<Program>
     public IDatabaseRepository Repository => Services.CreateScope().ServiceProvider.GetRequiredService<IDatabaseRepository>();
 
     /// <summary>
-    /// A client signed in through api/Account/Login as a user holding the role.
+    /// A client signed in through api/Account/Login as a user that the create-user verb gave the role.
     /// </summary>
     public async Task<HttpClient> SignedIn(string role)
     {
         var email = $"{role.ToLowerInvariant()}@example.com";
         using (var scope = Services.CreateScope())
-        {
-            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<IdentityRole>>();
-            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
-            if (!await roles.RoleExistsAsync(role))
-                await roles.CreateAsync(new IdentityRole(role));
-            if (await users.FindByEmailAsync(email) == null)
-            {
-                var user = new ApplicationUser { UserName = email, Email = email, EmailConfirmed = true };
-                await users.CreateAsync(user, Password);
-                await users.AddToRoleAsync(user, role);
-            }
-        }
+            Assert.Equal(0, await CreateUser.Run(scope.ServiceProvider, email, Password, role));
         var client = Client();
         (await client.PostAsJsonAsync("api/Account/Login", new { email, password = Password })).EnsureSuccessStatusCode();
         return client;
