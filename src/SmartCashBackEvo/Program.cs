@@ -32,6 +32,12 @@ if (args is ["create-user", var email, var password, var role])
     using var scope = app.Services.CreateScope();
     return await CreateUser.Run(scope.ServiceProvider, email, password, role);
 }
+if (args is ["import-templates", var folder])
+{
+    using var scope = app.Services.CreateScope();
+    await ImportReportTemplates.ImportFromDirectory(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>(), folder);
+    return 0;
+}
 
 app.UseStaticFiles();
 app.UseAuthentication();

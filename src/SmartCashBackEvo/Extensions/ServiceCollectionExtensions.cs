@@ -16,6 +16,7 @@ public static class ServiceCollectionExtensions
         services.AddDbContext<ApplicationDbContext>(options => options.UseSqlite(connectionString));
         services.AddScoped<IDatabaseRepository>(_ => new DatabaseRepository(connectionString));
         services.AddScoped<IEmailService, EmailService>();
+        services.AddScoped<IReportGenerationService, ReportGenerationService>();
         return services;
     }
 }
