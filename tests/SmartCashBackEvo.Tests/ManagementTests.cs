@@ -43,7 +43,7 @@ public class ManagementTests : IClassFixture<AppFactory>
     {
         var client = await _app.SignedIn("Admin");
         (await client.PostAsJsonAsync("api/Management/terminals",
-            new { groupId = 7, name = "Till 1", info = "front", timeZone = 180 })).EnsureSuccessStatusCode();
+            new { groupId = 7, name = "Till 1", timeZone = 180 })).EnsureSuccessStatusCode();
 
         var terminal = Assert.Single((await client.GetFromJsonAsync<List<Terminal>>("api/Management/terminals/7"))!);
         Assert.Equal("Till 1", terminal.Name);

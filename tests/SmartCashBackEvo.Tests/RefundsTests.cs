@@ -106,6 +106,7 @@ public class RefundsTests : IClassFixture<AppFactory>
         async Task<List<string?>> Find(string query) =>
             (await client.GetFromJsonAsync<PagedResult<Refund>>("api/Refunds?" + query))!.Items.Select(r => r.ExternalId).ToList();
 
+        Assert.Contains("f-4", await Find(""));
         Assert.Equal(new[] { "f-2", "f-1" }, await Find("terminalName=orth"));
         Assert.Equal(new[] { "f-1" }, await Find("sum=99.95"));
         Assert.Equal(new[] { "f-2", "f-1" }, await Find("date=2025-06-01"));
