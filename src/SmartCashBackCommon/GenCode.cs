@@ -6,13 +6,18 @@ namespace SmartCashBackCommon;
 public class GenCode
 {
     // Mã mặc định
-    private static readonly byte[] key = new byte[]
+    private static byte[] key = new byte[]
     {
         0x01, 0x02, 0x03, 0x04, 0x05, 0x06,
         0x07, 0x08, 0x09, 0x0a, 0x0b, 0x0c,
         0x0d, 0x0e, 0x0f, 0x10, 0x11, 0x12,
         0x13, 0x14, 0x15, 0x16, 0x17, 0x18,
     };
+
+    /// <summary>
+    /// Replaces the default key: refund codes are made and read with this 24-byte key from now on.
+    /// </summary>
+    public static void UseKey(byte[] newKey) => key = newKey;
 
     public struct Code
     {

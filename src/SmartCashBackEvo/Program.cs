@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Identity;
 using SmartCashBack.Server.DataAccess;
+using SmartCashBackCommon;
 using SmartCashBackEvo.Data;
 using SmartCashBackEvo.Extensions;
 using SmartCashBackEvo.Models;
@@ -10,6 +11,9 @@ var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("DefaultConnection")
     ?? throw new InvalidOperationException("Connection string 'DefaultConnection' not found.");
 builder.Services.AddSmartCashBackServices(connectionString);
+// Refund codes are made with the key in the RefundCodeKey setting (48 hex digits) where one is set.
+if (builder.Configuration["RefundCodeKey"] is { Length: > 0 } refundCodeKey)
+    GenCode.UseKey(Convert.FromHexString(refundCodeKey));
 
 builder.Services.AddDefaultIdentity<ApplicationUser>()
     .AddRoles<IdentityRole>()

@@ -13,12 +13,14 @@ namespace SmartCashBackEvo.Tests;
 public class AppFactory : WebApplicationFactory<Program>
 {
     public const string Password = "Passw0rd!";
+    public const string RefundCodeKey = "C6D61DC2E3A7603ACF244D88483F446C1CD81F7269A23F2E";
 
     public string DatabasePath { get; } = Path.Combine(Path.GetTempPath(), $"scb-test-{Guid.NewGuid():N}.db");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={DatabasePath}");
+        builder.UseSetting("RefundCodeKey", RefundCodeKey);
     }
 
     protected override void Dispose(bool disposing)

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using SmartCashBack.Common.Models;
 using SmartCashBackCommon;
 
@@ -40,6 +41,13 @@ public class RefundsTests : IClassFixture<AppFactory>
         Assert.Equal(("Upload till", RefundStatusEnum.Active, 12.5m, at), (refund.TerminalName, refund.State, refund.Sum, refund.DateTime));
         Assert.True(GenCode.TryParseRetCode(refund.RefundCode!, out var code));
         Assert.Equal((501, at), code);
+        using (var des = TripleDES.Create())
+        {
+            // The code is made with the configured key, not the built-in one.
+            des.Key = Convert.FromHexString(AppFactory.RefundCodeKey);
+            var plain = des.DecryptEcb(BitConverter.GetBytes(ulong.Parse(refund.RefundCode!.Replace(" ", ""))), PaddingMode.None);
+            Assert.Equal(501ul, BitConverter.ToUInt64(plain) >> 47);
+        }
 
         var shown = await client.GetFromJsonAsync<Refund>($"api/Refunds/{refund.Id}");
         Assert.Equal(refund.RefundCode, shown!.RefundCode);
