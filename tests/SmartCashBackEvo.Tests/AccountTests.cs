@@ -51,6 +51,30 @@ public class AccountTests : IClassFixture<AppFactory>
     }
 
     [Fact]
+    public async Task Repeated_wrong_passwords_lock_the_account()
+    {
+        Assert.Equal(0, await RunCreateUser("guessed@example.com", AppFactory.Password, "RefundViewer"));
+        for (var i = 0; i < 5; i++)
+            await Login(_app.Client(), "guessed@example.com", "Wrong0ne!");
+
+        var login = await Login(_app.Client(), "guessed@example.com", AppFactory.Password);
+        Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
+        Assert.True((await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("isLockedOut").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Headers_are_shown_to_admins_only_and_without_credentials()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _app.Client().GetAsync("api/Diagnostics/headers")).StatusCode);
+        var client = await _app.SignedIn("Admin");
+        client.DefaultRequestHeaders.Add("Authorization", "Bearer secret");
+
+        var headers = (await client.GetFromJsonAsync<JsonElement>("api/Diagnostics/headers")).GetProperty("allHeaders");
+        Assert.True(headers.TryGetProperty("Host", out _));
+        Assert.False(headers.TryGetProperty("Cookie", out _) || headers.TryGetProperty("Authorization", out _));
+    }
+
+    [Fact]
     public async Task Changed_password_replaces_the_old_one()
     {
         Assert.Equal(0, await RunCreateUser("changer@example.com", AppFactory.Password, "RefundViewer"));

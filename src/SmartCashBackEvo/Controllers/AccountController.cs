@@ -74,13 +74,13 @@ public class AccountController : ControllerBase
             return BadRequest(ModelState);
         }
 
-        // With lockoutOnFailure false, wrong passwords here never add to the lockout counter;
-        // IsLockedOut can only be true for an account already locked by other means.
+        // Each wrong password adds to the lockout counter, so repeated failures lock the account
+        // for a while and IsLockedOut is then true, even for the right password.
         var result = await _signInManager.PasswordSignInAsync(
             request.Email,
             request.Password,
             request.RememberMe,
-            lockoutOnFailure: false);
+            lockoutOnFailure: true);
 
         if (result.Succeeded)
         {

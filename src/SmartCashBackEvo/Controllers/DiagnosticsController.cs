@@ -1,10 +1,11 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace SmartCashBackEvo.Controllers;
 
 /// <summary>
-/// Unlike the admin controller, this one carries no Authorize attribute, so its endpoints answer
-/// any caller the app's global policy lets through.
+/// Unlike the admin controller, this one carries no Authorize attribute, so its version endpoint
+/// answers any caller the app's global policy lets through; the headers endpoint is for admins.
 /// </summary>
 [ApiController]
 [Route("api/[controller]")]
@@ -23,13 +24,17 @@ public class DiagnosticsController : ControllerBase
     }
 
     [HttpGet("headers")]
+    [Authorize(Roles = "Admin")]
     public IActionResult GetHeaders()
     {
         // Repeated headers are joined by StringValues.ToString into one comma-separated string per
-        // key.
+        // key. The credentials in Cookie and Authorization are not echoed back.
         var headers = new Dictionary<string, string>();
         foreach (var header in Request.Headers)
         {
+            if (header.Key.Equals("Cookie", StringComparison.OrdinalIgnoreCase) ||
+                header.Key.Equals("Authorization", StringComparison.OrdinalIgnoreCase))
+                continue;
             headers[header.Key] = header.Value.ToString();
         }
 
