@@ -1,7 +1,11 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
+using System.Xml.Linq;
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.IO;
 using SmartCashBack.Common.Models;
 using SmartCashBackCommon;
 using SmartCashBackCommon.Models;
@@ -104,6 +108,30 @@ public class ReportsTests : IClassFixture<AppFactory>
         Assert.Equal(HttpStatusCode.NotFound, (await Generate(ReportOutputFormat.Pdf, id: 999999)).StatusCode);
         await admin.DeleteAsync($"{Templates}/{template.Id}");
         Assert.Equal(HttpStatusCode.NotFound, (await Generate(ReportOutputFormat.Pdf)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Reports_keep_cents_under_a_comma_culture_escape_markup_and_page_long_pdfs()
+    {
+        var repository = _app.Repository;
+        repository.InsertTerminal(new Terminal { GroupId = 40, InternalId = 4001, Name = "Beta & <Co>" });
+        var terminalId = repository.GetTerminalByInternalId(4001)!.Id;
+        for (var i = 0; i < 45; i++)
+            repository.InsertRefund(terminalId, "", "", new DateTime(2026, 6, 1, 12, 0, i), 12.5m, RefundStatusEnum.Active, "", "", $"long-{i}");
+        var template = new ReportTemplate { Name = "Long", SqlQuery = Template("Long", "B", 1).SqlQuery, RowTemplate = "<Row>{Name};{Sum}</Row>", HeaderTemplate = "<Table>{0}</Table>" };
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (culture.NumberFormat.NumberDecimalSeparator, culture.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.CurrentCulture = culture;
+        using var scope = _app.Services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<IReportGenerationService>();
+        Task<byte[]> Generate(ReportOutputFormat format) =>
+            service.GenerateReportAsync(template, new DateTime(2026, 6, 1), new DateTime(2026, 6, 2), format, 40);
+
+        var xml = XDocument.Parse(System.Text.Encoding.UTF8.GetString(await Generate(ReportOutputFormat.ExcelXml)));
+        Assert.Equal(45, xml.Root!.Elements("Row").Count());
+        Assert.Equal("Beta & <Co>;12,50", xml.Root.Elements("Row").First().Value);
+        using var pdf = PdfReader.Open(new MemoryStream(await Generate(ReportOutputFormat.Pdf)), PdfDocumentOpenMode.Import);
+        Assert.Equal(2, pdf.PageCount);
     }
 
     [Fact]

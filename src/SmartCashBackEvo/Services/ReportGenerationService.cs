@@ -141,7 +141,7 @@ public class ReportGenerationService : IReportGenerationService
                     // Every value becomes a string, with DBNull giving an empty string. Typing is
                     // recovered later by parsing, so a text column holding digits is output as a
                     // number.
-                    row[reader.GetName(i)] = value?.ToString() ?? string.Empty;
+                    row[reader.GetName(i)] = Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
                 }
                 results.Add(row);
             }
@@ -446,9 +446,15 @@ public class ReportGenerationService : IReportGenerationService
             }
             y += 20;
             
-            // Draw data rows
+            // Draw data rows, on a new page when the next row would pass the bottom margin
             foreach (var row in data)
             {
+                if (y + 20 > page.Height.Point - 40)
+                {
+                    page = document.AddPage();
+                    graphics = XGraphics.FromPdfPage(page);
+                    y = 40;
+                }
                 for (int i = 0; i < headers.Count; i++)
                 {
                     var value = row.GetValueOrDefault(headers[i]);
@@ -525,7 +531,8 @@ public class ReportGenerationService : IReportGenerationService
                 return dateValue.ToString("dd.MM.yyyy HH:mm:ss");
             }
             
-            return value ?? string.Empty;
+            // The rows go into an XML spreadsheet, so markup characters in text are escaped.
+            return System.Security.SecurityElement.Escape(value) ?? string.Empty;
         });
         
         return result;
