@@ -173,7 +173,7 @@ namespace SmartCashBackEvo.Controllers
                 text: dto.Text ?? string.Empty,
                 refundDate: dto.DateTime,
                 sum: dto.Sum,
-                state: 0, // RefundStatusEnum.Active
+                state: RefundStatusEnum.Active,
                 cardNo: string.Empty,
                 code: refundCode,
                 externalId: dto.ExternalId
