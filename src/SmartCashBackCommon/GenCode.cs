@@ -38,9 +38,9 @@ public class GenCode
         public void GenerateRandom()
         {
             byte[] randomBytes = new byte[sizeof(ushort)];
-            using (RandomNumberGenerator rpg = RandomNumberGenerator.Create())
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
-                rpg.GetBytes(randomBytes);
+                rng.GetBytes(randomBytes);
                 // maxrandom: 16383 = 14 bit
                 random = ((uint)randomBytes[0] | ((uint)randomBytes[1]) << 8) & 16383;
             }
@@ -98,14 +98,14 @@ public class GenCode
     private static string Internal_GenerateRetCode(Code inCode, byte[] key)
     {
         ulong forHash = 
-            (uint)inCode.random & 16383uL | // 14
+            inCode.random & 16383uL | // 14
             ((uint)inCode.dateTime.Second & 63uL) << 14 | // 6
             ((uint)inCode.dateTime.Minute & 63uL) << 20 | // 6
             ((uint)inCode.dateTime.Hour & 31uL) << 26 | // 5
             ((uint)inCode.dateTime.Day & 31uL) << 31 | // 5
             ((uint)inCode.dateTime.Month & 15uL) << 36 | // 4
             ((ulong)(inCode.dateTime.Year % 100)) << 40 | // 7
-            ((uint)inCode.terminalInternalID & 131071uL) << 47; // 17
+            (inCode.terminalInternalID & 131071uL) << 47; // 17
         // 64 bit total
 
         // convert to bytes
@@ -187,7 +187,7 @@ public class GenCode
                 }
             }
         }
-        catch (Exception exc)
+        catch (Exception)
         {
             result = (0, DateTime.MinValue);
             return false;
