@@ -28,7 +28,7 @@ public class SessionAuthAttribute : Attribute, IAsyncAuthorizationFilter
         var databaseRepository = context.HttpContext.RequestServices.GetRequiredService<IDatabaseRepository>();
         // Several header values become one comma-joined string, so they would never match a single
         // stored key.
-        Terminal? terminal = databaseRepository.GetTerminalBySessionKey((string?)sessionKeyValue);
+        Terminal? terminal = databaseRepository.GetTerminalBySessionKey(sessionKeyValue);
         if (terminal == null)
         {
             context.Result = new UnauthorizedResult();
