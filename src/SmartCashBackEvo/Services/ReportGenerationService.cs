@@ -493,16 +493,13 @@ public class ReportGenerationService : IReportGenerationService
 
     private string ProcessTemplate(string template, Dictionary<string, string> data)
     {
-        var result = template;
-        
         // Simple template processing - replace {FieldName} with actual values
         var regex = new System.Text.RegularExpressions.Regex(@"\{(\w+)(?::(\w+))?\}");
-        result = regex.Replace(result, match =>
+        return regex.Replace(template, match =>
         {
             var fieldName = match.Groups[1].Value;
             // The format suffix is captured, but output always uses the fixed number and date
             // formats below.
-            var format = match.Groups[2].Success ? match.Groups[2].Value : null;
             
             // A field the query did not return renders as empty text and logs a warning for each
             // row.
@@ -534,8 +531,6 @@ public class ReportGenerationService : IReportGenerationService
             // The rows go into an XML spreadsheet, so markup characters in text are escaped.
             return System.Security.SecurityElement.Escape(value) ?? string.Empty;
         });
-        
-        return result;
     }
     
     /// <summary>
