@@ -12,7 +12,7 @@ namespace SmartCashBackEvo.Converters;
 internal static class SmartCashBackModelsConverters
 {
     // --------------------------------------------------------------------
-    // Задача: преобразование enum AuthEnum в AuthResult.
+    // Преобразование enum AuthEnum в AuthResult.
     // --------------------------------------------------------------------
     internal static AuthResult ToAuthResult(this AuthEnum authEnum) =>
         authEnum switch
@@ -26,7 +26,7 @@ internal static class SmartCashBackModelsConverters
         };
 
     // --------------------------------------------------------------------
-    // Задача: преобразование enum RefundStatusEnum в RefundStatus.
+    // Преобразование enum RefundStatusEnum в RefundStatus.
     // --------------------------------------------------------------------
     internal static RefundStatus ToRefundStatus(this RefundStatusEnum refundStatusEnum) =>
         refundStatusEnum switch
@@ -38,7 +38,7 @@ internal static class SmartCashBackModelsConverters
         };
 
     // --------------------------------------------------------------------
-    // Задача: обратное преобразование RefundStatus в RefundStatusEnum.
+    // Обратное преобразование RefundStatus в RefundStatusEnum.
     // --------------------------------------------------------------------
     internal static RefundStatusEnum ToRefundStatusEnum(this RefundStatus refundStatus) =>
         refundStatus switch
@@ -50,7 +50,7 @@ internal static class SmartCashBackModelsConverters
         };
 
     // --------------------------------------------------------------------
-    // Задача: преобразование enum SetRefundRetEnum в AddRefundResult.
+    // Преобразование enum SetRefundRetEnum в AddRefundResult.
     // --------------------------------------------------------------------
     internal static AddRefundResult ToAddRefundResult(this SetRefundRetEnum setRefundRetEnum) =>
         setRefundRetEnum switch
@@ -62,7 +62,7 @@ internal static class SmartCashBackModelsConverters
         };
 
     // --------------------------------------------------------------------
-    // Задача: преобразование enum GetRefundSetRetCodeEnum в RefundOperationResult.
+    // Преобразование enum GetRefundSetRetCodeEnum в RefundOperationResult.
     // --------------------------------------------------------------------
     internal static RefundOperationResult ToRefundOperationResult(this GetRefundSetRetCodeEnum setRetCodeEnum) =>
         setRetCodeEnum switch
@@ -77,7 +77,7 @@ internal static class SmartCashBackModelsConverters
         };
 
     // --------------------------------------------------------------------
-    // Задача: преобразование enum PinCheckEnum в PinCheckResult.
+    // Преобразование enum PinCheckEnum в PinCheckResult.
     // --------------------------------------------------------------------
     internal static PinCheckResult ToPinCheckResult(this PinCheckEnum pinCheckEnum) =>
         pinCheckEnum switch
